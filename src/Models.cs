@@ -39,6 +39,11 @@ internal class ReleaseManifest {
     public string Payload { get { return version + "\n" + sha256 + "\n" + exeSize.ToString(CultureInfo.InvariantCulture) + "\n" + updateUrl; } }
 }
 
+internal class Advertisement {
+    public string title, description, ctaText, link, imageUrl;
+    public bool active;
+}
+
 internal class UpdateClient {
     private readonly string publicKey;
     public UpdateClient() : this(ReadKey()) { }
