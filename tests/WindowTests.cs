@@ -22,7 +22,7 @@ namespace FenbeRo
             if (error != null) ExceptionDispatchInfo.Capture(error).Throw();
         }
         internal static IEnumerable<Control> All(Control root) { return root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c))); }
-        static T Field<T>(object owner, string name) { return (T)owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(owner); }
+        internal static T Field<T>(object owner, string name) { return (T)owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(owner); }
         static GlassButton Button(Control root, string text) { return All(root).OfType<GlassButton>().Single(b => b.Text == text); }
 
         [Fact]
