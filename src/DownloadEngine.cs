@@ -37,7 +37,7 @@ internal class DownloadEngine {
         cancellation = new CancellationTokenSource();
         var token = cancellation.Token;
         try {
-            await Task.Run(() => Download(url, target, connections, token));
+            await Task.Factory.StartNew(() => Download(url, target, connections, token), TaskCreationOptions.LongRunning);
             Status = "دانلود کامل شد.";
         } catch (Exception failure) {
             if (token.IsCancellationRequested) Status = "دانلود متوقف شد؛ برای ادامه «شروع / ادامه» را بزنید.";
@@ -67,7 +67,7 @@ internal class DownloadEngine {
             var pending = Enumerable.Range(0, parts.Length).Where(i => state.Ranges[i][1] < 0 || Length(parts[i]) <= state.Ranges[i][1] - state.Ranges[i][0]).ToArray();
             Status = "در حال دریافت با " + pending.Length + " اتصال…";
             if (!ranged) Copy(response, parts[0], token);
-            else { response.Close(); Task.WaitAll(pending.Select(i => Task.Run(() => Fetch(url, state.Ranges[i], parts[i], token))).ToArray()); }
+            else { response.Close(); Task.WaitAll(pending.Select(i => Task.Factory.StartNew(() => Fetch(url, state.Ranges[i], parts[i], token), TaskCreationOptions.LongRunning)).ToArray()); }
             if (size >= 0 && parts.Sum(Length) != size) throw new IOException("حجم دریافت‌شده با حجم فایل یکی نیست.");
             Status = "در حال یکپارچه‌سازی بخش‌ها…";
             using (var output = File.Create(target)) foreach (var part in parts) using (var input = File.OpenRead(part)) input.CopyTo(output);

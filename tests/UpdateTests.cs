@@ -25,9 +25,12 @@ namespace FenbeRo
         [Fact]
         public void StartupUpdateWithNothingOfferedClosesByItself()
         {
-            var update = new StartupUpdate();
-            Application.Run(update);
-            Assert.False(update.Relaunching || update.ExitRequested);
+            WindowTests.OnUi(() =>
+            {
+                var update = new StartupUpdate();
+                Application.Run(update);
+                Assert.False(update.Relaunching || update.ExitRequested);
+            });
         }
 
         [Fact]
@@ -62,9 +65,9 @@ namespace FenbeRo
         {
             string cache = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "FenbeRo", "ad.json");
             if (File.Exists(cache)) File.Delete(cache);
-            var form = new Form { ClientSize = new Size(900, 160) }; var ad = new AdPlacement(true); form.Controls.Add(ad);
-            WindowTests.Run(form, async () =>
+            WindowTests.Run(() => new Form { ClientSize = new Size(900, 160), Controls = { new AdPlacement(true) } }, async form =>
             {
+                var ad = form.Controls[0];
                 for (int i = 0; i < 100 && !File.Exists(cache); i++) await Task.Delay(100);
                 Assert.Equal("تبلیغات  •  تبلیغ نمونهٔ سرور جایگزین", WindowTests.Field<Label>(ad, "heading").Text);
                 Assert.True(WindowTests.Field<GlassButton>(ad, "action").Visible);

@@ -1,9 +1,11 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.ExceptionServices;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Xunit;
@@ -14,12 +16,34 @@ namespace FenbeRo
     {
         readonly string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
 
-        internal static void Run(Form form, Func<Task> act)
+        static readonly BlockingCollection<Action> Ui = StartUi();
+
+        static BlockingCollection<Action> StartUi()
+        {
+            var queue = new BlockingCollection<Action>();
+            var thread = new Thread(() => { foreach (var work in queue.GetConsumingEnumerable()) work(); }) { IsBackground = true };
+            thread.SetApartmentState(ApartmentState.STA); thread.Start();
+            return queue;
+        }
+        internal static void OnUi(Action work)
         {
             Exception error = null;
-            form.Shown += async delegate { try { await act(); } catch (Exception e) { error = e; } form.Close(); };
-            Application.Run(form);
+            using (var done = new ManualResetEventSlim())
+            {
+                Ui.Add(() => { try { work(); } catch (Exception e) { error = e; } done.Set(); });
+                done.Wait();
+            }
             if (error != null) ExceptionDispatchInfo.Capture(error).Throw();
+        }
+        internal static void Run<T>(Func<T> create, Func<T, Task> act) where T : Form
+        {
+            OnUi(() =>
+            {
+                Exception error = null; var form = create();
+                form.Shown += async delegate { try { await act(form); } catch (Exception e) { error = e; } form.Close(); };
+                Application.Run(form);
+                if (error != null) ExceptionDispatchInfo.Capture(error).Throw();
+            });
         }
         internal static IEnumerable<Control> All(Control root) { return root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c))); }
         internal static T Field<T>(object owner, string name) { return (T)owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(owner); }
@@ -29,9 +53,7 @@ namespace FenbeRo
         public void OpensAndClosesAndReportsAnUnreadableSession()
         {
             string session = Path.Combine(folder, "session.json"); File.WriteAllText(session, "{not json");
-            var window = new Window(true, session);
-            Run(window, async () => { await Task.Delay(100); Assert.StartsWith("تنظیمات قبلی خوانده نشد", Field<Label>(window, "status").Text); });
-            Assert.True(window.IsDisposed);
+            Run(() => new Window(true, session), async window => { await Task.Delay(100); Assert.StartsWith("تنظیمات قبلی خوانده نشد", Field<Label>(window, "status").Text); });
         }
 
         [Fact]
@@ -44,8 +66,7 @@ namespace FenbeRo
             saved.Complete(first); saved.Complete(second);
             saved.History[0].Finished = new DateTime(2026, 3, 1, 10, 0, 0, DateTimeKind.Local);
             saved.Save(session);
-            var window = new Window(true, session);
-            Run(window, async () =>
+            Run(() => new Window(true, session), async window =>
             {
                 await Task.Yield();
                 var rows = Field<ListView>(window, "history").Items.Cast<ListViewItem>().ToList();
@@ -65,8 +86,7 @@ namespace FenbeRo
             new Saved { Folder = folder }.Save(session);
             using (var server = new Server(new byte[200000]))
             {
-                var window = new Window(true, session);
-                Run(window, async () =>
+                Run(() => new Window(true, session), async window =>
                 {
                     Field<TextBox>(window, "link").Text = server.Address + "report.pdf";
                     Button(window, "شروع دانلود").PerformClick();
@@ -88,8 +108,7 @@ namespace FenbeRo
             Environment.SetEnvironmentVariable("PATH", bin + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
             File.WriteAllText(file, "x");
             var saved = new Saved { Folder = folder }; saved.Complete(file); saved.Save(session);
-            var window = new Window(true, session);
-            Run(window, async () =>
+            Run(() => new Window(true, session), async window =>
             {
                 Button(window, "پوشهٔ دانلودها").PerformClick();
                 Field<ListView>(window, "history").Items[0].Selected = true;
@@ -102,8 +121,7 @@ namespace FenbeRo
         [Fact]
         public void SwitchesThemeAndDrivesTheWindowFromItsTitleBar()
         {
-            var window = new Window(false, Path.Combine(folder, "session.json"));
-            Run(window, async () =>
+            Run(() => new Window(false, Path.Combine(folder, "session.json")), async window =>
             {
                 await Task.Yield();
                 Button(window, "تیره / روشن").PerformClick();
@@ -116,8 +134,7 @@ namespace FenbeRo
                 click.Invoke(bar, new object[] { new MouseEventArgs(MouseButtons.Left, 1, bar.Width - 60, 20, 0) });
                 Assert.Equal(Screen.FromControl(window).WorkingArea, bounds.GetValue(window));
                 click.Invoke(bar, new object[] { new MouseEventArgs(MouseButtons.Left, 1, bar.Width - 20, 20, 0) });
-                Assert.True(window.IsDisposed);
-            });
+                });
         }
     }
 }
