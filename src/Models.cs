@@ -1,25 +1,17 @@
 namespace FenbeRo;
 
 using System;
-using System.Drawing.Drawing2D;
-using System.Drawing.Imaging;
 using System.IO;
 using System.Globalization;
 using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
-using System.Security.AccessControl;
 using System.Security.Cryptography;
-using System.Security.Principal;
-using System.Security.Permissions;
-using System.Runtime.InteropServices;
 using System.Diagnostics;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
-using Microsoft.Win32;
 
 internal static class ReleaseInfo {
     public const string Version = "1.5.0";
