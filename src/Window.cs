@@ -38,8 +38,8 @@ namespace FenbeRo {
    navStack.Controls.Add(brandRow,0,0);
    GlassButton newDownload=Button("دانلود جدید"); newDownload.Dock=DockStyle.Fill; navStack.Controls.Add(newDownload,0,1);
    newDownload.Click+=delegate{if(!engine.Running){EditLink();}};
-   GlassButton history_focus=Button("فایل‌های دریافت‌شده"); history_focus.Dock=DockStyle.Fill; navStack.Controls.Add(history_focus,0,2);
-   history_focus.Click+=delegate{history.Focus();};
+   GlassButton showHistory=Button("فایل‌های دریافت‌شده"); showHistory.Dock=DockStyle.Fill; navStack.Controls.Add(showHistory,0,2);
+   showHistory.Click+=delegate{history.Focus();};
    folder=Button("پوشهٔ دانلودها"); folder.Dock=DockStyle.Fill; navStack.Controls.Add(folder,0,3);
    folder.Click+=delegate{try{if(!string.IsNullOrEmpty(saved.Folder)&&Directory.Exists(saved.Folder)){Process.Start("explorer.exe","\""+saved.Folder+"\"");} else {ChooseFolder();}}catch(Exception unexpected){MessageBox.Show(unexpected.Message,Text);}};
    GlassButton setFolder=Button("تنظیم پوشه"); setFolder.Dock=DockStyle.Fill; navStack.Controls.Add(setFolder,0,4);
